@@ -165,7 +165,7 @@ namespace SoftwareManager
                             }
                         }
                     }
-                    else if(ConnectionType == ConnectionClassTypes.ConnectionTypeEnum.Unknown)
+                    else if(ConnectionType == ConnectionClassTypes.ConnectionTypeEnum.Uninitialized)
                     {
                         LogDebug("Connection type identification failed.  Giving up and closing connection.");
                         TmpConnection.ShutdownInstance(false);

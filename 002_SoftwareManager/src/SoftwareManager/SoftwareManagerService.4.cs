@@ -24,7 +24,7 @@ namespace SoftwareManager
                 if (PasswordName.Equals("Config Password"))
                     {
                     byte[] SaltBytes = Encoding.Default.GetBytes("SERVER_SALT_PLACEHOLDER");
-                    RetVal = AlviZo.CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(Password), SaltBytes, 100);
+                    RetVal = CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(Password), SaltBytes, 100);
                     }
 
                 return RetVal;
@@ -40,7 +40,7 @@ namespace SoftwareManager
                 JObject PassChangeStruct = (JObject)JsonConvert.DeserializeObject(JSONPayload);
 
                 PassChangeStruct["Password Name"] = "Config Password";
-                ConnectionClassTypes.AccessCheckResult CheckResult = this.CheckPassword(PassChangeStruct);
+                ConnectionClassTypes.AccessCheckResult CheckResult = CheckPassword(PassChangeStruct);
                 if (CheckResult == ConnectionClassTypes.AccessCheckResult.OK)
                     {
                     string NewPass = PassChangeStruct.Value<string>("New Password") ?? "";

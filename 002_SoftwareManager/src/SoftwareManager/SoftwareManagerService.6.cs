@@ -7,11 +7,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using InterprocessComms.License;
-using static SoftwareManager.SoftwareManagerService.InterprocessEvents;
 using static SoftwareManager.SoftwareManagerService;
 using CryptoWrappers;
-using SolidProductData;
 using System.Security.Cryptography.X509Certificates;
 
 namespace SoftwareManager

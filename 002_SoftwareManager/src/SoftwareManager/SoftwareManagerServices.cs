@@ -133,7 +133,7 @@ namespace SoftwareManager
 				{
 					ConnectionHandlerAPI.Instance.BroadcastLicenseFile();   //sending the newer license file to our own clients
 				}
-				else if (LocalUpdated == LicenseHandlerAPI.UpdateStatus.Successful)
+				else if (LocalUpdated == LicenseHandlerAPI.UpdateStatus.Matched)
 				{
 					ServerModeStruct TemporaryMode;
 					OptionHandlerAPI.Instance.GetServerMode(out TemporaryMode);

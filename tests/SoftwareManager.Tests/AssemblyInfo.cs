@@ -1,0 +1,4 @@
+using Xunit;
+
+// The licence, option and connection handlers are process-wide singletons.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
