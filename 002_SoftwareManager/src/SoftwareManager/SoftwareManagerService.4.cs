@@ -522,7 +522,7 @@ namespace SoftwareManager
                         Listener.Bind(LocalEndPoint);
                         Listener.Listen(100);
                         this.LogInfo("License Server {0} started listening for clients.", VersionNumbers.SoftwareManagerServiceString);
-                        Listener.BeginAccept(0, new AsyncCallback(ConnectionAcceptHandler), Listener).AsyncWaitHandle.WaitOne();
+                        Listener.BeginAccept(new AsyncCallback(ConnectionAcceptHandler), Listener).AsyncWaitHandle.WaitOne();
                         }
                     catch (Exception ex)
                         {
@@ -565,7 +565,7 @@ namespace SoftwareManager
 
                     try
                         {
-                        HandlerSocket.BeginAccept(0, new AsyncCallback(ConnectionAcceptHandler), HandlerSocket);
+                        HandlerSocket.BeginAccept(new AsyncCallback(ConnectionAcceptHandler), HandlerSocket);
                         }
                     catch (Exception ex)
                         {

@@ -1,0 +1,90 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static SoftwareManager.SoftwareManagerService;
+using static SoftwareManager.SoftwareManagerService.ConnectionClassTypes;
+
+namespace SoftwareManager.Tests
+{
+    [Collection(ServerCollection.Name)]
+    public class DiscoveryAndHandshakeTests
+    {
+        private readonly ServerFixture Server;
+
+        public DiscoveryAndHandshakeTests(ServerFixture server)
+        {
+            Server = server;
+        }
+
+        [Fact]
+        public void DiscoveryDatagramIsAnsweredWithIdentifierPortAndCheck()
+        {
+            using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                udp.Client.ReceiveTimeout = 5000;
+                udp.Send(Encoding.Default.GetBytes("Hughardg!"), 9, new IPEndPoint(IPAddress.Loopback, 4451));
+                var from = new IPEndPoint(IPAddress.Any, 0);
+                byte[] answer = udp.Receive(ref from);
+
+                byte[] body = Encoding.Default.GetBytes("HUADR!!!").Concat(Server.InstanceIdentifier).Concat(BitConverter.GetBytes((ushort)Server.Port)).ToArray();
+                byte[] check = SHA1.Create().ComputeHash(body).Take(2).ToArray();
+                Assert.Equal(body.Concat(check).ToArray(), answer);
+            }
+        }
+
+        [Fact]
+        public void StrapGreetingUnknownMessageAndSever()
+        {
+            using (var client = new TestClient(Server))
+            {
+                client.Greet();
+                client.Send(TestClient.Bytes("Nobody knows this message."));
+                Assert.Equal(TestClient.Map(MessageType.Unrecognized), TestClient.Unzip(client.Receive()));
+                client.Send(TestClient.Bytes(TestClient.Map(MessageType.SeverConnectionRequest)));
+                Assert.True(client.WaitUntilClosed(5000));
+            }
+        }
+
+        [Fact]
+        public void ConnectionThatNeverIdentifiesIsClosedAfterTheTimeout()
+        {
+            using (var client = new TestClient(Server))
+            {
+                Assert.True(client.Socket.IsConnected());
+                Assert.True(client.WaitUntilClosed(15000));
+            }
+        }
+
+        [Fact]
+        public void InfoQueryReturnsTheCompressedServerInformation()
+        {
+            using (var client = new TestClient(Server))
+            {
+                Assert.Equal(TestClient.Map(MessageType.InfoGreetingResponse), client.Request(MessageType.InfoGreeting));
+                var info = JObject.Parse(TestClient.Unzip(client.RequestBytes(MessageType.InfoQuery)));
+
+                Assert.Equal("LICENCE-ID-1", (string)info["KeyJson"]["License ID"]);
+                Assert.Equal(ServerFixture.ComputerSha, (string)info["ComputerSHA"]);
+                Assert.False((bool)info["Locked"]);
+                foreach (var part in new[] { "ClientJson", "ReservationJson", "ConnectionJson", "ServerOptions" })
+                    Assert.IsType<JObject>(info[part]);
+            }
+        }
+
+        [Fact]
+        public void WithNoOtherServerFoundTheServerBecomesMaster()
+        {
+            OptionHandlerAPI.Instance.SetServerMode(new ServerModeStruct { Mode = ServerMode.Slave, MasterIP = "192.0.2.1", MasterPort = 4460, LocalIP = "192.0.2.2", MasterStartTime = 5 });
+
+            ConnectionHandlerAPI.Instance.ResolveServerConnections();
+
+            OptionHandlerAPI.Instance.GetServerMode(out var mode);
+            Assert.True(mode.Equals(new ServerModeStruct { Mode = ServerMode.Master, MasterStartTime = 0 }));
+        }
+    }
+}
