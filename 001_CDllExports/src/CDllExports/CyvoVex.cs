@@ -41,6 +41,9 @@ namespace CDllExports
             "GroupMember.Read.All"
         };
 
+        // Address of the Microsoft Graph service that every call goes to.
+        public static string GraphBaseUrl = "https://graph.microsoft.com/v1.0";
+
         private readonly IAccessTokenSource _tokenSource;
 
         public EntraGraphDirectoryClient(IAccessTokenSource tokenSource)
@@ -121,7 +124,7 @@ namespace CDllExports
                     // The user lookup runs first, so an id that resolved as both a user and a
                     // group would return the user; a failed user lookup leaves its error in
                     // LastError even when the group lookup then succeeds.
-                    string url = "https://graph.microsoft.com/v1.0/users/" + Uri.EscapeDataString(objectId) + "?$select=id,givenName,surname,userPrincipalName,mail";
+                    string url = GraphBaseUrl + "/users/" + Uri.EscapeDataString(objectId) + "?$select=id,givenName,surname,userPrincipalName,mail";
                     string json = TryGetSingleObjectJson(client, url, "User");
                     if (!string.IsNullOrEmpty(json))
                     {
@@ -131,7 +134,7 @@ namespace CDllExports
 
                 // Try group
                 {
-                    string url = "https://graph.microsoft.com/v1.0/groups/" + Uri.EscapeDataString(objectId) + "?$select=id,displayName,mail";
+                    string url = GraphBaseUrl + "/groups/" + Uri.EscapeDataString(objectId) + "?$select=id,displayName,mail";
                     string json = TryGetSingleObjectJson(client, url, "Group");
                     if (!string.IsNullOrEmpty(json))
                     {
@@ -165,7 +168,7 @@ namespace CDllExports
                 // The whole search expression, quotes included, is escaped as one query value; the
                 // same text is matched against both userPrincipalName and displayName.
                 string search = Uri.EscapeDataString("\"userPrincipalName:" + s + "\" OR \"displayName:" + s + "\"");
-                string url = "https://graph.microsoft.com/v1.0/users?$select=id,displayName,userPrincipalName,mail&$top=" + top.ToString();
+                string url = GraphBaseUrl + "/users?$select=id,displayName,userPrincipalName,mail&$top=" + top.ToString();
                 // With empty or null search text, $search is left off and the request just lists
                 // the first "top" entries.
                 if (!string.IsNullOrEmpty(s)) url += "&$search=" + search;
@@ -197,7 +200,7 @@ namespace CDllExports
             {
                 string s = searchText ?? string.Empty;
                 string search = Uri.EscapeDataString("\"displayName:" + s + "\"");
-                string url = "https://graph.microsoft.com/v1.0/groups?$select=id,displayName,mail&$top=" + top.ToString();
+                string url = GraphBaseUrl + "/groups?$select=id,displayName,mail&$top=" + top.ToString();
                 if (!string.IsNullOrEmpty(s)) url += "&$search=" + search;
 
                 var response = client.GetAsync(url).GetAwaiter().GetResult();
@@ -255,7 +258,7 @@ namespace CDllExports
             {
                 try
                 {
-                    string url = "https://graph.microsoft.com/v1.0/users/" + Uri.EscapeDataString(userObjectId) + "/getMemberGroups";
+                    string url = GraphBaseUrl + "/users/" + Uri.EscapeDataString(userObjectId) + "/getMemberGroups";
 
                     var body = new JsonObject
                     {
