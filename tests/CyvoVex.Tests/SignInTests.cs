@@ -1,5 +1,6 @@
 using System;
 using System.Security.Claims;
+using System.Threading.Tasks;
 using CDllExports;
 using Xunit;
 
@@ -59,11 +60,11 @@ namespace CyvoVex.Tests
         }
 
         [Fact]
-        public void LoginCannotReachTheSignInServiceHereAndSaysWhy()
+        public async Task LoginCannotReachTheSignInServiceHereAndSaysWhy()
         {
             CyvoVexApi.Configure("client-c", "tenant-c");
 
-            Assert.Equal(CyvoVexApi.LoginApiResponse.LoginAPI_unspecified, CyvoVexApi.LoginAsync(IntPtr.Zero).GetAwaiter().GetResult());
+            Assert.Equal(CyvoVexApi.LoginApiResponse.LoginAPI_unspecified, await CyvoVexApi.LoginAsync(IntPtr.Zero));
             Assert.False(string.IsNullOrEmpty(CyvoVexApi.GetLastError()));
             Assert.Null(CyvoVexApi.LastAuthResult);
         }
