@@ -71,18 +71,21 @@ namespace SoftwareManager.Tests
         [Fact]
         public void ServerOptionsAreStoredAndReadBack()
         {
+            const string NonAsciiPath = "/srv/lisens/nøkkel-æøå.lic";
             using (var client = new TestClient(Server))
             {
                 client.Greet();
                 try
                 {
+                    ServerFixture.WriteOptionsFile("LicenseServer.Json", new JObject { ["License File Path"] = NonAsciiPath });
+                    OptionHandlerAPI.Instance.LoadOptions();
                     Assert.Equal(Affirmative, client.Request(MessageType.SetServerOptionsRequest, new JObject { ["DebugLog"] = true, ["AllowV7"] = 1, ["Config Password"] = "ignored" }));
 
                     var stored = ServerFixture.ReadOptionsFile("LicenseServer.Json");
                     Assert.True((bool)stored["DebugLog"]);
                     Assert.Equal(1, (int)stored["AllowV7"]);
                     Assert.Equal("", (string)stored["Config Password"]);
-                    Assert.Equal(Server.LicenceFilePath, (string)stored["License File Path"]);
+                    Assert.Equal(NonAsciiPath, (string)stored["License File Path"]);
 
                     OptionHandlerAPI.Instance.SetOptionBool("DebugLog", false);
                     Assert.False(OptionHandlerAPI.Instance.GetOptionBool("DebugLog"));

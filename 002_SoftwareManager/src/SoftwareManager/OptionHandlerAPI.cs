@@ -83,10 +83,8 @@ namespace SoftwareManager
                         // Truncates the file, because OpenWrite keeps old content and a shorter
                         // JSON would otherwise leave stale bytes at the end.
                         f.SetLength(0);
-                        // Json.Length counts characters, not encoded bytes, so the count passed
-                        // here matches the byte array only while every character encodes to one
-                        // byte.
-                        f.Write(Encoding.Default.GetBytes(Json), 0, Json.Length);
+                        byte[] Bytes = Encoding.Default.GetBytes(Json);
+                        f.Write(Bytes, 0, Bytes.Length);
                     }
                     SoftwareManagerService.ServerModeStruct NewServerMode;
                     SoftwareManagerService.OptionHandlerAPI.Instance.GetServerMode(out NewServerMode);

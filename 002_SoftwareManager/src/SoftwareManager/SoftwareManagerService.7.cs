@@ -608,8 +608,8 @@ namespace SoftwareManager
 					using (FileStream fileStream = File.OpenWrite(ReservationFilePath))
 					{
 						fileStream.SetLength(0);
-						// The system default code page is used here, and LoadOptions reads its
-						// file the same way.
+						// The system default code page is used here, and LoadReservations reads
+						// the file the same way.
 						byte[] writeThis = System.Text.Encoding.Default.GetBytes(ReservationAsString);
 						fileStream.Write(writeThis, 0, writeThis.Length);
 					}
@@ -650,7 +650,7 @@ namespace SoftwareManager
 
 					//the file exists, so there's something to read.
 					string text;
-					using (StreamReader sr = File.OpenText(ReservationFilePath))
+					using (StreamReader sr = new StreamReader(ReservationFilePath, Encoding.Default))
 					{
 						text = sr.ReadToEnd();
 					}
