@@ -28,9 +28,11 @@ namespace SoftwareManager.Tests
                 LicenseHandlerAPI.Instance.RemoveConnection(connection);
         }
 
-        private string Connect(string computerName, string ip, string mac = "")
+        private string Connect(string computerName, string ip, string mac = "") => Connect(TestClient.ClientJson(computerName, mac), ip);
+
+        private string Connect(JObject client, string ip)
         {
-            LicenseHandlerAPI.Instance.AddConnection(out var handle, TestClient.ClientJson(computerName, mac).ToString(), ip);
+            LicenseHandlerAPI.Instance.AddConnection(out var handle, client.ToString(), ip);
             Connections.Add(handle);
             return handle;
         }
@@ -110,6 +112,40 @@ namespace SoftwareManager.Tests
                 Reservations.Clear();
                 Connections.Clear();
             }
+        }
+
+        [Fact]
+        public void AReservationByDirectoryObjectGoesOnlyToClientsThatCarryIt()
+        {
+            JObject UserOf(string computerName, string sid)
+            {
+                var client = TestClient.ClientJson(computerName);
+                client["UserADInfo"] = new JArray(new JObject { ["SID"] = sid, ["Type"] = 1 });
+                return client;
+            }
+            string outsider = Connect(UserOf("AD-OUTSIDER", "S-1-5-21-7-2200"), "10.0.3.1");
+            string member = Connect(UserOf("AD-MEMBER", "S-1-5-21-7-1105"), "10.0.3.2");
+            var reservation = Reservation("P1");
+            reservation["AD Criteria"] = new JArray(new JObject { ["SID"] = "S-1-5-21-7-1105", ["Type"] = 2 });
+            Assert.Equal(0, Reserve(reservation));
+
+            Assert.False(Request("P1", outsider));
+            Assert.True(Request("P1", member));
+        }
+
+        [Fact]
+        public void AClientOwnsOnlyConnectionsMadeUnderItsOwnHandle()
+        {
+            JObject Session(string user, string session) => new JObject { ["ComputerName"] = "JENS-PC", ["UserName"] = user, ["SessionID"] = session, ["MacString"] = "" };
+            string jens = Connect(Session("jens", "2"), "10.0.4.1");
+            string jens2 = Connect(Session("jens2", "5"), "10.0.4.1");
+            string third = Connect("THIRD-PC", "10.0.4.2");
+
+            Assert.True(Request("P2", jens2));
+            Assert.True(Request("P2", third));
+
+            LicenseHandlerAPI.Instance.RemoveConnection(jens);
+            Assert.Null(ServerFixture.Usage()["Client"]["10.0.4.1JENS-PCjens2"]);
         }
 
         [Fact]

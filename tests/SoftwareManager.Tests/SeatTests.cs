@@ -143,7 +143,11 @@ namespace SoftwareManager.Tests
                 Assert.StartsWith(productAccepted, reply);
                 Assert.Equal("P1 ", (string)JObject.Parse(reply.Substring(productAccepted.Length))["RequestedProduct"]);
                 Assert.Equal(1, (int)ServerFixture.Usage()["Key"]["LicenseInfo"]["P1"]["Used By"][name]);
+                request["RequestedProduct"] = "P2";
+                Assert.StartsWith(productAccepted, client.Request(MessageType.AddVirtualClientProduct, request));
+                Assert.Equal(1, (int)ServerFixture.Usage()["Key"]["LicenseInfo"]["P1"]["Used By"][name]);
 
+                request["RequestedProduct"] = "P1";
                 request["VirtualClientName"] = id + "-Virt1";
                 Assert.Equal(Refuse, client.Request(MessageType.AddVirtualClientProduct, request));
 

@@ -30,6 +30,7 @@ namespace ZendeNia.Tests
             Assert.True(bob.Equals(new ADObject("", "<GUID=9>", "S-1-5-21-1", "", "", ADObject.ObjectType.User)));
             Assert.True(bob != new ADObject("", "<GUID=9>", "S-1-5-21-9", "", "", ADObject.ObjectType.User));
             Assert.False(bob.Equals((object)null));
+            Assert.True(new ADObject("", null, "S-1-5-21-7-2200", "", "", ADObject.ObjectType.User) != new ADObject("", null, "S-1-5-21-7-1105", "", "", ADObject.ObjectType.Group));
         }
 
         [Theory]

@@ -71,8 +71,8 @@ namespace AlviZo
                 ReferenceEquals(rhs, null))
                 return false;
 
-            bool result = lhs.GUID == rhs.GUID;
-            result |= lhs.SID == rhs.SID;
+            bool result = !string.IsNullOrEmpty(lhs.GUID) && lhs.GUID == rhs.GUID;
+            result |= !string.IsNullOrEmpty(lhs.SID) && lhs.SID == rhs.SID;
 
             return result;
         }

@@ -426,9 +426,11 @@ namespace SoftwareManager
                 VirtualCopy["Virtual Client IP"] = virtClientIP; // for informative error messages
                 // find a new handle for it
                 int i = 0;
-                // A nonempty OrdainedName is used as given, replacing any client already stored
-                // under that name; only an empty name gets a generated unique handle.
+                // A nonempty OrdainedName is used as given, and a client already stored under
+                // that name keeps its record; only an empty name gets a generated unique handle.
                 thisClient = OrdainedName;
+                if (OrdainedName != "" && ClientJson[OrdainedName] != null)
+                    return true;
                 if (OrdainedName == "")
                 {
                     do
@@ -447,11 +449,9 @@ namespace SoftwareManager
                 // NOT OPTIMAL!  This can be made better by a better indexing system.....
                 foreach (KeyValuePair<string, JToken> pair in ClientJson)
                 {
-                    // A client matches when the connection handle starts with its handle, since
-                    // connection handles are built as client handle + "-n". The first match in
-                    // ClientJson order wins, so a handle that is a prefix of another can match the
-                    // wrong client.
-                    if ((ConnectionHandle.IndexOf(pair.Key)) == 0)
+                    // A client matches when the connection handle starts with its handle and
+                    // "-", since connection handles are built as client handle + "-n".
+                    if ((ConnectionHandle.IndexOf(pair.Key + "-")) == 0)
                     {
                         SerializedClientStruct = JsonConvert.SerializeObject(pair.Value, Newtonsoft.Json.Formatting.Indented);
                         return false;
@@ -515,10 +515,8 @@ namespace SoftwareManager
                         JObject OldProductUsage = new JObject();
                         foreach (KeyValuePair<string, JToken> connection in ConnectionJson)
                         {
-                            // Prefix match on the client handle, like GetClientStruct, so it can
-                            // also claim connections of another client whose handle begins with
-                            // this one.
-                            bool ItsMyConnection = connection.Key.StartsWith(pair.Key);
+                            // Match on the client handle and "-", like GetClientStruct.
+                            bool ItsMyConnection = connection.Key.StartsWith(pair.Key + "-");
                             ConnectionFound |= ItsMyConnection;
                             if (ItsMyConnection)
                             {

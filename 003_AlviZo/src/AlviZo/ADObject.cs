@@ -40,8 +40,8 @@ namespace AlviZo
             if (Object.ReferenceEquals(lhs, null) || Object.ReferenceEquals(rhs, null))
                 return false;
             // I don't allow errors here
-             bool result = lhs.GUID == rhs.GUID;
-            result = result || lhs.SID == rhs.SID; 
+             bool result = !string.IsNullOrEmpty(lhs.GUID) && lhs.GUID == rhs.GUID;
+            result = result || (!string.IsNullOrEmpty(lhs.SID) && lhs.SID == rhs.SID);
             return result;
         }
 
