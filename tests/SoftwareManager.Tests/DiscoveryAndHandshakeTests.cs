@@ -76,15 +76,38 @@ namespace SoftwareManager.Tests
             }
         }
 
-        [Fact]
-        public void WithNoOtherServerFoundTheServerBecomesMaster()
-        {
-            OptionHandlerAPI.Instance.SetServerMode(new ServerModeStruct { Mode = ServerMode.Slave, MasterIP = "192.0.2.1", MasterPort = 4460, LocalIP = "192.0.2.2", MasterStartTime = 5 });
+        private static ServerModeStruct SlaveOfAClosedPort() =>
+            new ServerModeStruct { Mode = ServerMode.Slave, MasterIP = "127.0.0.1", MasterPort = ServerFixture.FreeTcpPort(), LocalIP = "127.0.0.1", MasterStartTime = 5 };
 
-            ConnectionHandlerAPI.Instance.ResolveServerConnections();
+        [Fact]
+        public void WithNoOtherServerFoundARescanMakesTheServerMasterThroughMasterFail()
+        {
+            OptionHandlerAPI.Instance.SetServerMode(SlaveOfAClosedPort());
+            BaseClass.DoDebugLogging = true;
+            try
+            {
+                ConnectionHandlerAPI.Instance.RescanForServers();
+            }
+            finally
+            {
+                BaseClass.DoDebugLogging = false;
+            }
 
             OptionHandlerAPI.Instance.GetServerMode(out var mode);
             Assert.True(mode.Equals(new ServerModeStruct { Mode = ServerMode.Master, MasterStartTime = 0 }));
+            Assert.Contains(TestLogs.Entries(Server.Log), e => e.Message.StartsWith("We are in the MasterFail procedure."));
+        }
+
+        [Fact]
+        public void ASlaveWhoseMasterCannotBeReachedServesItsClientsItself()
+        {
+            OptionHandlerAPI.Instance.SetServerMode(SlaveOfAClosedPort());
+            using (var client = new TestClient(Server))
+            {
+                Assert.Equal("127.0.0.1SLAVE-PCtester1-0", client.Bind("SLAVE-PC"));
+            }
+            OptionHandlerAPI.Instance.GetServerMode(out var mode);
+            Assert.Equal(ServerMode.Master, mode.Mode);
         }
     }
 }

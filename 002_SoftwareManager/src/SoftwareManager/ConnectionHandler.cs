@@ -104,7 +104,7 @@ namespace SoftwareManager
                                 if (!LinkToMasterSuccessful)
                                 {
                                     LogDebug("Connection to Master seems to have failed.  Running Master Fail procedure.");
-                                    TmpConn.Dispose();
+                                    TmpConn.ShutdownInstance(true);
                                     MasterFail();
                                 }
                             }
@@ -310,6 +310,7 @@ namespace SoftwareManager
                         // started later than the current master never displaces it.
                         if (ServerMode.Mode != SoftwareManagerService.ServerMode.Slave || OtherServerLaunchTime < ServerMode.MasterStartTime)
                         {
+                            ServerMode = new ServerModeStruct();
                             ServerMode.MasterIP = OtherServerIP;
                             ServerMode.MasterPort = OtherServerPort;
                             ServerMode.LocalIP = LocalSendIP;
@@ -323,6 +324,7 @@ namespace SoftwareManager
                     { // We don't have a master, and if we aren't one we need to be, let's put ourself in that mode.
                         // Master mode clears every master field, so two master-mode values compare
                         // equal in RescanForServers.
+                        ServerMode = new ServerModeStruct();
                         ServerMode.MasterIP = "";
                         ServerMode.MasterPort = 0;
                         ServerMode.LocalIP = "";
