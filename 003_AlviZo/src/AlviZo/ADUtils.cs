@@ -76,7 +76,8 @@ namespace AlviZo
 							{
 								using (DirectoryEntry search = new DirectoryEntry(CurUserCN))
 								{
-									ADObject.TryCreate(search, out s_currentUser);
+									if (!ADObject.TryCreate(search, out s_currentUser))
+										s_currentUser = ADObject.Create(identity);
 								}
 							}
 							catch
@@ -570,9 +571,8 @@ namespace AlviZo
 			List<ADObject> UserGroups = new List<ADObject>();
 
 			User = User.SetType(ADObject.ObjectType.User);
-			// Fast mode is used, so the checks below depend on what CreateGroup puts into DN and
-			// Name for an unresolved SID.
-			if (!GetGroupMembership(ref UserGroups, User, "", true))
+			// The groups are resolved against the directory, so DN and Name are filled.
+			if (!GetGroupMembership(ref UserGroups, User, "", false))
 				return false;
 
 			if (UserGroups.Any(s => s.DN.IndexOf("CN=Domain Admins", StringComparison.OrdinalIgnoreCase) != -1))
