@@ -143,6 +143,7 @@ namespace SoftwareManager.Tests
                 Assert.StartsWith(productAccepted, reply);
                 Assert.Equal("P1 ", (string)JObject.Parse(reply.Substring(productAccepted.Length))["RequestedProduct"]);
                 Assert.Equal(1, (int)ServerFixture.Usage()["Key"]["LicenseInfo"]["P1"]["Used By"][name]);
+                Assert.Equal("10.1.2.3", (string)ServerFixture.Usage()["Client"][name]["Virtual Client IP"]);
                 request["RequestedProduct"] = "P2";
                 Assert.StartsWith(productAccepted, client.Request(MessageType.AddVirtualClientProduct, request));
                 Assert.Equal(1, (int)ServerFixture.Usage()["Key"]["LicenseInfo"]["P1"]["Used By"][name]);

@@ -427,10 +427,14 @@ namespace SoftwareManager
                 // find a new handle for it
                 int i = 0;
                 // A nonempty OrdainedName is used as given, and a client already stored under
-                // that name keeps its record; only an empty name gets a generated unique handle.
+                // that name keeps its record, taking the IP given now; only an empty name gets a
+                // generated unique handle.
                 thisClient = OrdainedName;
                 if (OrdainedName != "" && ClientJson[OrdainedName] != null)
+                {
+                    ClientJson[OrdainedName]["Virtual Client IP"] = virtClientIP;
                     return true;
+                }
                 if (OrdainedName == "")
                 {
                     do
