@@ -44,20 +44,20 @@ namespace CDllExports
         // Registers the assembly resolution handler once.
         public static int DalrivoCSDll_Init()
         {
-            // Only the flag is set under the lock; the handler is attached after release, so a
-            // second caller can return 0 before the handler is registered.
+            // The handler is attached under the lock, so a second caller returns only once it is
+            // registered.
             lock (lockForInitialized)
             {
                 if (isInitialized)
                     return 0;
                 else
                     isInitialized = true;
-            }
 
-            var currentDomain = AppDomain.CurrentDomain;
-            // Dependencies are then found next to this DLL rather than only in the host
-            // executable's probing paths.
-            currentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
+                var currentDomain = AppDomain.CurrentDomain;
+                // Dependencies are then found next to this DLL rather than only in the host
+                // executable's probing paths.
+                currentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
+            }
 
             return 0;
         }
@@ -182,6 +182,10 @@ namespace CDllExports
             {
                 if (DirectoryClient != null)
                     return;
+
+                // Configure may have dropped the app since the call above; under the lock it
+                // cannot drop it again before the client takes it.
+                EnsureApp();
 
                 // The client holds the App it was built with; Configure clears both together so a
                 // stale client never outlives its app.
