@@ -97,9 +97,9 @@ namespace AlviZo
         }
         public override int GetHashCode()
         {
-            // Throws when GUID is null, e.g. for objects from Create or CreateGroup. Objects equal
-            // only by SID can also hash differently, so hashed collections may keep both.
-            return GUID.GetHashCode();
+            // Objects are equal by GUID or by SID, and either may be missing, so no field can be
+            // hashed without two equal objects hashing differently.
+            return 0;
         }
         public override bool Equals(object o)
         {

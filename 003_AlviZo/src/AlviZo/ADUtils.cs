@@ -84,7 +84,7 @@ namespace AlviZo
 							{
 								// Falls back to building the user from the local token when the
 								// directory cannot be reached.
-								s_currentUser = ADObject.Create(WindowsIdentity.GetCurrent());
+								s_currentUser = ADObject.Create(identity);
 							}
 						}
 					}
@@ -361,11 +361,8 @@ namespace AlviZo
 
 				SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
 
-				// The result of GetObject is ignored. True only means the name translated to a
-				// SID, not that an object was found.
-				GetObject(ref outObject, WrapSid(s.ToString()), DCOverride);
-
-				return true;
+				// True only when the object behind the SID was found.
+				return GetObject(ref outObject, WrapSid(s.ToString()), DCOverride);
 			}
 			catch
 			{
@@ -393,10 +390,11 @@ namespace AlviZo
 			string searchstring = "LDAP://" + DCOverride + "/<SID=" + UserObject.SID + ">";
 
 			using (DirectoryEntry search = new DirectoryEntry(searchstring))
+			using (DirectoryEntry parent = search.Parent)
 			{
-				// The OU is the parent container of the user entry. The TryCreate result is not
-				// checked before SetType is called.
-				ADObject.TryCreate(search.Parent, out OUOut);
+				// The OU is the parent container of the user entry.
+				if (!ADObject.TryCreate(parent, out OUOut))
+					return false;
 				OUOut = OUOut.SetType(ADObject.ObjectType.OU);
 			}
 			return true;
@@ -708,7 +706,8 @@ namespace AlviZo
 					{
 						// The name is escaped so that characters such as '*' or ')' cannot change
 						// the filter.
-						searcher.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(userName) + ")";
+						// A domain-qualified name (corp\bob, bob@corp) is searched for by its account part.
+						searcher.Filter = "(sAMAccountName=" + EscapeLdapFilterValue(ExtractPureUserName(userName, out _)) + ")";
 						searcher.PropertiesToLoad.Add("cn");
 						searcher.PropertiesToLoad.Add("objectSid");
 

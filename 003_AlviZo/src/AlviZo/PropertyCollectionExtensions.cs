@@ -16,12 +16,14 @@ namespace AlviZo
                  props[name].Value as string ?? string.Empty :
                  string.Empty;
         }
+        // The values are read one by one: Value holds an object[] for several values and the value
+        // itself for one.
         public static bool IsStringArray(this PropertyCollection props, string name) { 
-            return props.Contains(name) && (props[name].Value is string[]);
+            return props.Contains(name) && props[name].Count >= 1 && (props[name][0] is string);
         }
         public static string[] AsStringArray(this PropertyCollection props, string name) {
             return props.Contains(name) ?
-                props[name].Value as string[] ?? new string[0] :
+                props[name].OfType<string>().ToArray() :
                 new string[0];
         }
         public static bool IsByteArray(this PropertyCollection props, string name) {

@@ -171,9 +171,11 @@ namespace CDllExports
         private unsafe static int GetExtendedUserInfo(char** outputPointer, char* lpsUserName)
         {
             string userName = Marshal.PtrToStringAnsi(new IntPtr(lpsUserName));
-            var account = new DirectoryEntry();
+            using var initial = new DirectoryEntry();
+            var account = initial;
             if (ADUtils.GetADEntry(ref account, userName, string.Empty))
             {
+                using var found = account;
                 // Serializes the raw DirectoryEntry property collection, so the JSON shape follows
                 // whatever attributes the entry carries.
                 string json = JsonConvert.SerializeObject(account.Properties);
@@ -293,7 +295,7 @@ namespace CDllExports
                 allowedObjects |= ObjectTypes.Groups;
 
             // define the dialog and set the options
-            var dialog = new DirectoryObjectPickerDialog
+            using var dialog = new DirectoryObjectPickerDialog
             {
                 AllowedObjectTypes = allowedObjects,
                 DefaultObjectTypes = allowedObjects,

@@ -28,8 +28,8 @@ namespace CDllExports
 
                 /// <summary>
                 /// Only the first call registers the resolver; later calls return 0 at once. The
-                /// flag is set inside the lock, so two racing callers cannot both subscribe the
-                /// handler twice.
+                /// flag is set and the handler subscribed inside the lock, so two racing callers
+                /// cannot both subscribe it, and neither returns before it is subscribed.
                 /// </summary>
                 public static int DalrivoCSDll_Init()
                 {
@@ -39,9 +39,9 @@ namespace CDllExports
                                 // the handler more than once per failed lookup.
                                 if (isInitialized) return 0;
                                 isInitialized = true;
+                                AppDomain currentdomain = AppDomain.CurrentDomain;
+                                currentdomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
                         }
-                        AppDomain currentdomain = AppDomain.CurrentDomain;
-                        currentdomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
 
                         return 0;
                 }
