@@ -50,7 +50,9 @@ namespace AlviZo
 
         public override int GetHashCode()
         {
-            return GUID.GetHashCode();
+            // Objects are equal by GUID or by SID, and either may be missing, so no field can be
+            // hashed without two equal objects hashing differently.
+            return 0;
         }
 
         public override bool Equals(object o)

@@ -23,7 +23,9 @@ namespace AlviZo
 
         public static bool IsStringArray(this PropertyCollection props, string name)
         {
-            return props.Contains(name) && props[name].Value as string[] != null;
+            // The values are read one by one: Value holds an object[] for several values and the
+            // value itself for one.
+            return props.Contains(name) && props[name].Count >= 1 && props[name][0] is string;
         }
 
         public static string[] AsStringArray(this PropertyCollection props, string name)
@@ -31,8 +33,7 @@ namespace AlviZo
             if (!props.Contains(name))
                 return new string[0];
 
-            var strs = props[name].Value as string[];
-            return strs ?? new string[0];
+            return props[name].OfType<string>().ToArray();
         }
 
         public static bool IsByteArray(this PropertyCollection props, string name)

@@ -175,7 +175,6 @@ namespace SoftwareManager
             public void FindConnectionType(Action<ConnectionBaseClass, ConnectionTypeEnum> IdentifiedCallback)
             {
                 LogDebug("Finding connection type.");
-                RinseAndRepeat();
                 IdentificationCallback = IdentifiedCallback;
                 lock (LockForActiveTimers)
                 {
@@ -183,6 +182,7 @@ namespace SoftwareManager
                     IdentificationWatchdog.Elapsed += IdentificationTimeout;
                     IdentificationWatchdog.Enabled = true;
                 }
+                RinseAndRepeat();
             }
             protected void IdentificationTimeout(Object Source, ElapsedEventArgs e)
             {
@@ -304,6 +304,7 @@ namespace SoftwareManager
                 var exeFiles = directoryInfo.GetFiles("*.exe");
 
                 int highestVersion = 0;
+                Version highestFileVersion = new Version(0, 0, 0);
                 long fileSize = 0;
                 string fileName = "";
                 string errorMessage = "";
@@ -322,7 +323,10 @@ namespace SoftwareManager
 
                             var fileVersion = Int32.Parse(concatenateVersion);
 
-                            if (fileVersion > highestVersion) {
+                            // Versions are compared part by part; the concatenated digits are only what is reported.
+                            var actualVersion = new Version(versionInfo.FileMajorPart, versionInfo.FileMinorPart, versionInfo.FileBuildPart);
+                            if (actualVersion > highestFileVersion) {
+                                highestFileVersion = actualVersion;
                                 highestVersion = fileVersion;
                                 fileSize = file.Length;
                                 fileName = file.Name;

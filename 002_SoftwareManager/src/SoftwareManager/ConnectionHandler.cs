@@ -256,6 +256,8 @@ namespace SoftwareManager
                     // long.MaxValue means no candidate yet, so the first qualifying peer always
                     // wins the comparison below.
                     long OtherServerLaunchTime = long.MaxValue;
+                    // Whether the scan still finds the master we are slave to.
+                    bool MasterStillFound = false;
 
                     LicenseHandlerAPI.Instance.GetOption("ServerLaunchedTime", out JToken TokenForServerStartTime);
                     // If no launch time is stored, our time is 0. No peer can then be earlier than
@@ -281,6 +283,7 @@ namespace SoftwareManager
                                 int OtherPort = Entry.Value["ConnectionInfo"].Value<int?>("ServerPort") ?? 0;
                                 string LocalIP = Entry.Value["ConnectionInfo"].Value<string>("LocalIp") ?? "";
                                 string OtherComputerSHA = Entry.Value.Value<string>("ComputerSHA") ?? "";
+                                MasterStillFound |= OtherIP.Equals(ServerMode.MasterIP) && OtherPort == ServerMode.MasterPort;
 
                                 // A link is started to every peer with the same License ID, not
                                 // only the master. Each link runs on its own thread because
@@ -306,9 +309,9 @@ namespace SoftwareManager
 
                     if (OtherServerIP.Length > 0)
                     { // We have found a server that qualifies as a master.
-                        // An existing slave mode is replaced only by an older master. A peer that
-                        // started later than the current master never displaces it.
-                        if (ServerMode.Mode != SoftwareManagerService.ServerMode.Slave || OtherServerLaunchTime < ServerMode.MasterStartTime)
+                        // While the scan still finds the current master, an existing slave mode is
+                        // replaced only by an older master; a master that is gone is replaced.
+                        if (ServerMode.Mode != SoftwareManagerService.ServerMode.Slave || !MasterStillFound || OtherServerLaunchTime < ServerMode.MasterStartTime)
                         {
                             ServerMode = new ServerModeStruct();
                             ServerMode.MasterIP = OtherServerIP;
@@ -350,8 +353,7 @@ namespace SoftwareManager
                     ConnectionServer Connection = null;
                     string TmpId;
                     // Creating the connection shares the duplicate-prevention lock with
-                    // ConnectionIdentifiedCallback. The connection is not added to the list inside
-                    // this lock.
+                    // ConnectionIdentifiedCallback.
                     lock (LockObjectForServerConnectionDuplicatePrevention)
                     {
                         // quickly check to see if the server is already connected (in case of double connections)
@@ -374,14 +376,23 @@ namespace SoftwareManager
                     }
                     Connection.SetCleanupFunction(CleanupConnection);
 
-                    // The connection is added to ActiveConnections even when ConnectToServer
-                    // returns false.
+                    // Only a link that came up is kept, and it is checked and added under the
+                    // duplicate-prevention lock, so an inbound link from the same peer that was
+                    // added while this one connected is kept instead.
                     Successful = Connection.ConnectToServer(Params.OtherServerIP, Params.OtherServerPort, Params.LocalIPToOtherServer);
 
-                    lock (LockObjectForConnections)
+                    lock (LockObjectForServerConnectionDuplicatePrevention)
                     {
-                        ActiveConnections.Add(Connection);
+                        if (Successful && !CheckIfServerConnected(Params.OtherServerSHA))
+                        {
+                            lock (LockObjectForConnections)
+                            {
+                                ActiveConnections.Add(Connection);
+                            }
+                            return;
+                        }
                     }
+                    Connection.ShutdownInstance(false);
                 }
 
                 
@@ -588,9 +599,14 @@ namespace SoftwareManager
                             {
                                 ConnectionRelay NewConnection = new ConnectionRelay((ConnectionClient)Connection);
                                 NewConnection.SetCleanupFunction(CleanupConnection);
-                                // The result of ConnectToMaster is ignored. HandleTillTheEnd sends
-                                // the strap on the master socket either way.
-                                NewConnection.ConnectToMaster();
+                                // A client whose relay cannot reach the master stays a local
+                                // client, with its own message handlers back on its socket.
+                                if (!NewConnection.ConnectToMaster())
+                                {
+                                    NewConnection.ShutdownInstance(true);
+                                    ((ConnectionClient)Connection).ClientSocket = ((ConnectionClient)Connection).TCPSocket;
+                                    continue;
+                                }
 
                                 NewConnection.HandleTillTheEnd();
                                 ConnectionsToAdd.Add(NewConnection);

@@ -170,11 +170,11 @@ namespace SoftwareManager
                     MasterSocket.SetConnectErrorCallback(MasterConnectErrorCallback);
                 }
 
-                MasterSocket.StartConnection(ServerMode.MasterIP, ServerMode.MasterPort, ServerMode.LocalIP, 0, ConnectCallback);
-
-                // The event is reset after StartConnection, so a callback that fires before this
-                // line is lost and only the watchdog can then release the wait.
+                // The event is reset before StartConnection, so a callback that fires at once is
+                // not lost.
                 ResetEventForConnectionOK.Reset();
+
+                MasterSocket.StartConnection(ServerMode.MasterIP, ServerMode.MasterPort, ServerMode.LocalIP, 0, ConnectCallback);
 
                 lock (LockForActiveTimers)
                 {
@@ -309,6 +309,8 @@ namespace SoftwareManager
                     if (Success)
                     {
                         LogDebug("Reconnect OK.  Continuing relay.");
+                        // An error on the new master socket starts the timer again.
+                        SetMasterFailTimerAlready = false;
                         SwitchingFromClient = true;
                         HandleTillTheEnd();
                     }

@@ -36,6 +36,11 @@ namespace SoftwareManager
                         // so no need to poll for that.
                         this.TCPSocket.ActivityTimeout = 5000;
                     }
+                    // ConnectedOK is cleared and the event reset before connecting, so a connection
+                    // that completes at once is not lost and only a signal from this attempt wakes
+                    // the wait.
+                    this.ConnectedOK = false;
+                    this.ResetEventForConnecting.Reset();
                     // StartConnection returns at once; ConnectCallback or the 2 second timer below
                     // ends the wait further down.
                     this.TCPSocket.StartConnection(OtherServerIP, OtherServerPort, LocalIPToOtherServer, 0, this.ConnectCallback);
@@ -53,10 +58,6 @@ namespace SoftwareManager
                         this.ActiveTimers["TimerForConnectTimeout"].Enabled = true;
                     }
 
-                    // ConnectedOK is cleared and the event reset just before waiting, so only a
-                    // signal from this attempt wakes the wait.
-                    this.ConnectedOK = false;
-                    this.ResetEventForConnecting.Reset();
                     // Blocks the caller until ConnectTimeout or another path sets the event; the
                     // result is whatever ConnectedOK holds at that moment.
                     this.ResetEventForConnecting.WaitOne();

@@ -32,6 +32,7 @@ namespace SoftwareManager
         public List<byte> FinalBuffer = new List<byte>();
         public List<byte> Plaintext = new List<byte>();
         protected byte[] TmpForSize = new byte[4];
+        protected int SizeBytesRead = 0;
         private Action CallbackAction;
         private Action ErrorCallback;
         private Action ConnectionCallback;
@@ -75,13 +76,15 @@ namespace SoftwareManager
             try {
                 lock (SocketForRelay.LockForExistingSockets)
                 {
+                    // Both the send and the receive error paths may dispose; only the first counts.
+                    if (Disposed) return;
+                    Disposed = true;
                     SocketForRelay.ExistingSockets--;
                     LogDebug("Removed a socket.  {0} socket(s) are currently active.", SocketForRelay.ExistingSockets);
                 }
                 this.SendWaitObject.Set();
                 LeSoc.Close();
                 LeSoc.Dispose();
-                Disposed = true;
                 base.Dispose();
                 this.SendWaitObject.Dispose();
                 Watchdog.Stop();
@@ -178,11 +181,15 @@ namespace SoftwareManager
 
         public void SendEncrypted(List<byte> ByteData)
         {
-            ByteData.InsertRange(0, BitConverter.GetBytes(Nonce++));
-            byte[] EncryptedData;
-            SoftwareManagerService.DLLWrapper.EncryptData(out EncryptedData, ByteData.ToArray(), AESParam.AESKey, AESParam.AESIv);
-            List<byte> EncryptedList = new List<byte>(EncryptedData);
-            Send(EncryptedList, false, true);
+            // The nonce is taken under the send lock, so messages leave in nonce order.
+            lock (SendLockObject)
+            {
+                ByteData.InsertRange(0, BitConverter.GetBytes(Nonce++));
+                byte[] EncryptedData;
+                SoftwareManagerService.DLLWrapper.EncryptData(out EncryptedData, ByteData.ToArray(), AESParam.AESKey, AESParam.AESIv);
+                List<byte> EncryptedList = new List<byte>(EncryptedData);
+                Send(EncryptedList, false, true);
+            }
         }
 
         public void BeginReceive(){
@@ -194,6 +201,7 @@ namespace SoftwareManager
             DataBuffer = new byte[BufferSize];
             FinalBuffer.Clear();
             TmpForSize = new byte[4];
+            SizeBytesRead = 0;
             CurrentMessageSize = 0;
             Plaintext.Clear();
             try {
@@ -269,10 +277,19 @@ namespace SoftwareManager
                     LastAction = StopWatch.ElapsedMilliseconds;
                 }
                 int BytesRead = LeSoc.EndReceive(AR);
-                if (CurrentMessageSize == 0 && BytesRead == 4)
+                // The size header may come in more than one read, and a read asks for no more than
+                // the rest of the current message, so the next message is left on the socket.
+                if (CurrentMessageSize == 0 && BytesRead > 0)
                 {
-                    CurrentMessageSize = BitConverter.ToUInt32(TmpForSize, 0);
-                    LeSoc.BeginReceive(DataBuffer, 0, BufferSize, 0, ReadCallback, null);
+                    SizeBytesRead += BytesRead;
+                    if (SizeBytesRead < TmpForSize.Length)
+                    {
+                        LeSoc.BeginReceive(TmpForSize, SizeBytesRead, TmpForSize.Length - SizeBytesRead, 0, ReadCallback, null);
+                    } else
+                    {
+                        CurrentMessageSize = BitConverter.ToUInt32(TmpForSize, 0);
+                        LeSoc.BeginReceive(DataBuffer, 0, (int)Math.Min((uint)BufferSize, CurrentMessageSize), 0, ReadCallback, null);
+                    }
                 } else
                 {
                     if (BytesRead > 0) {
@@ -284,7 +301,7 @@ namespace SoftwareManager
                         }
                         if ((uint)FinalBuffer.Count < CurrentMessageSize)
                         {
-                            LeSoc.BeginReceive(DataBuffer, 0, BufferSize, 0, ReadCallback, null);
+                            LeSoc.BeginReceive(DataBuffer, 0, (int)Math.Min((uint)BufferSize, CurrentMessageSize - (uint)FinalBuffer.Count), 0, ReadCallback, null);
                         } else if ((uint)FinalBuffer.Count > CurrentMessageSize)
                         {
                             LogError("Received more data than expected. FinalBuffer.Count={0}, CurrentMessageSize={1}. Terminating connection.", FinalBuffer.Count, CurrentMessageSize);
@@ -303,6 +320,10 @@ namespace SoftwareManager
                             }
                             
                         }
+                    } else
+                    {
+                        // The other side closed the connection.
+                        ErrorRoutine();
                     }
                 }
             }

@@ -31,6 +31,8 @@ namespace SoftwareManager
             public int StartResponder(int UDPPort, ushort TCPPort, byte[] InstanceIdentifier)
             {
                 if (Listening || !Done) { return -1; }
+                Listening = true;
+                Done = false;
 
                 ResponderThread = new Thread(ResponderProcess);
                 ResponderThread.Name = "ResponderThread";
@@ -45,8 +47,6 @@ namespace SoftwareManager
             private void ResponderProcess(object Parameters)
             {
                 ParameterStruct Params = (ParameterStruct)Parameters;
-                Listening = true;
-                Done = false;
                 while (Listening)
                 {
 

@@ -807,7 +807,8 @@ namespace SoftwareManager
                 {
                     return AccessCheckResult.InvalidPass;
                 }
-                String HardcodeString = "<integration-password>";
+                // The integration password is an appSettings entry of the service's .config file; unset, it opens nothing.
+                String HardcodeString = System.Configuration.ConfigurationManager.AppSettings["Integration Password"] ?? "";
                 String Check1 = "";
                 String Check2 = "";
                 String Check3 = "";
@@ -825,11 +826,18 @@ namespace SoftwareManager
                         Check1 = PasswordRequest.Value<String>("Password");
                         Check1 = SaltPassword("Config Password", Check1);
 
-                        HardcodeString = CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(HardcodeString),
-                                                                               Encoding.Default.GetBytes("I know now why you cry, but it is something I can never do."),
-                                                                               100);
-                        HardcodeString = SaltPassword("Config Password", HardcodeString);
+                        if (HardcodeString.Length != 0)
+                        {
+                            HardcodeString = CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(HardcodeString),
+                                                                                   Encoding.Default.GetBytes("I know now why you cry, but it is something I can never do."),
+                                                                                   100);
+                            HardcodeString = SaltPassword("Config Password", HardcodeString);
+                        }
                     }
+                }
+                else
+                {
+                    return AccessCheckResult.InvalidPass;
                 }
 
                 if (Check3.Equals("ADAdmin"))

@@ -326,7 +326,10 @@ namespace SoftwareManager
             protected void RemoveVirtualClientHandler()
                 {
                 if (this.ConnectionID.Length < 1)
+                    {
+                    this.Send(new List<byte>(Encoding.Default.GetBytes(ConnectionClassTypes.MessageMap[ConnectionClassTypes.MessageType.ServerProductRefuseNotBound])));
                     return;
+                    }
 
                 int PrefixLength = ConnectionClassTypes.MessageMap[ConnectionClassTypes.MessageType.RemoveVirtualClient].Length;
                 string JSONPayload = Encoding.Default.GetString(this.PlaintextBeingHandled.ToArray(), PrefixLength, PlaintextBeingHandled.Count - PrefixLength);
@@ -527,6 +530,7 @@ namespace SoftwareManager
                     catch (Exception ex)
                         {
                         this.LogWarning("Got an error listening for connections:  {0}\n", ex.ToString());
+                        Listener.Close();
                         }
                     }
 
@@ -579,6 +583,7 @@ namespace SoftwareManager
 
                         this.LogWarning("Error while restarting the accept procedure:  {0}", ex.ToString());
                         this.LogWarning("Starting listener over from scratch.");
+                        HandlerSocket.Close();
                         this.StartListening();
                         BailOutOfFunction = true;
                         }

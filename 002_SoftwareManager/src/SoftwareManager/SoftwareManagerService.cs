@@ -29,7 +29,7 @@ namespace SoftwareManager
             try
             {
                 BCH.Dispose();
-                ServerScanner.Dispose();
+                ServerScanner?.Dispose();
                 DLLWrapper.Dispose();
                 RNG.Dispose();
                 base.Dispose();

@@ -72,13 +72,14 @@ namespace SoftwareManager
 
 			public override void ShutdownInstance(bool LeaveSocket)
 			{
-				--ExistingServer;
 				lock (LockForShutdownSignal)
 				{
 					if (ShuttingDown) return;
 					ShuttingDown = true;    //Don't call this function more than once.  This should stop a call to shut down every time Pong() receives a SocketDisconnected signal.
 				}
+				--ExistingServer;
 				CleanupTimers();
+				ResetEventForConnecting.Set();      //A ConnectToServer still waiting returns rather than hangs.
 				ResetEventForConnecting.Dispose();
 				LogDebug("Server Connection Finishing.");
 				base.ShutdownInstance(LeaveSocket);
