@@ -39,6 +39,9 @@ namespace SoftwareManager.Tests
                     Assert.Equal(Refuse, client.Request(MessageType.CheckPasswordRequest, Password("wrong")));
                     Assert.Equal(Refuse, client.Request(MessageType.ChangePasswordRequest, new JObject { ["Password"] = "wrong", ["New Password"] = "" }));
                     Assert.Equal(Unrecognized, client.Request(MessageType.CheckPasswordRequest, new JObject { ["Password"] = "s3cret" }));
+                    Assert.Equal(Unrecognized, client.Request(MessageType.CheckPasswordRequest, new JObject { ["Password Name"] = "Other Password", ["Password"] = "" }));
+                    string builtIn = CryptoWrappers.General.SHA1HashString(TestClient.Bytes("<integration-password>"), TestClient.Bytes("I know now why you cry, but it is something I can never do."), 100);
+                    Assert.Equal(Refuse, client.Request(MessageType.CheckPasswordRequest, Password(builtIn)));
                 }
                 finally
                 {

@@ -43,6 +43,21 @@ namespace SoftwareManager.Tests
             using (var client = new TestClient(Server))
             {
                 client.Greet();
+
+                // Two messages in one write are answered one by one: the nonce goes up once for each message and each reply.
+                byte[] Frame(string message, int nonce)
+                {
+                    DLLWrapper.EncryptData(out byte[] encrypted, BitConverter.GetBytes(nonce).Concat(TestClient.Bytes(message)).ToArray(), client.Socket.AESParam.AESKey, client.Socket.AESParam.AESIv);
+                    return BitConverter.GetBytes((uint)encrypted.Length).Concat(encrypted).ToArray();
+                }
+                int first = client.Socket.Nonce;
+                string ping = TestClient.Map(MessageType.KeepAlivePing);
+                client.Socket.LeSoc.Send(Frame(ping, first).Concat(Frame(ping, first + 2)).ToArray());
+                client.Socket.SetNonce(first + 1);
+                Assert.Equal(TestClient.Map(MessageType.KeepAlivePong), TestClient.Text(client.Receive()));
+                client.Socket.SetNonce(first + 3);
+                Assert.Equal(TestClient.Map(MessageType.KeepAlivePong), TestClient.Text(client.Receive()));
+
                 client.Send(TestClient.Bytes("Nobody knows this message."));
                 Assert.Equal(TestClient.Map(MessageType.Unrecognized), TestClient.Unzip(client.Receive()));
                 client.Send(TestClient.Bytes(TestClient.Map(MessageType.SeverConnectionRequest)));

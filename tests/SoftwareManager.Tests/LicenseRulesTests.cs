@@ -131,6 +131,11 @@ namespace SoftwareManager.Tests
 
             Assert.False(Request("P1", outsider));
             Assert.True(Request("P1", member));
+            Assert.Single(new HashSet<AlviZo.ADObject>
+            {
+                new AlviZo.ADObject("", "<GUID=1>", "S-1-5-21-7-1105", "", "", AlviZo.ADObject.ObjectType.Group),
+                new AlviZo.ADObject("", null, "S-1-5-21-7-1105", "", "", AlviZo.ADObject.ObjectType.Group),
+            });
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.CSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -61,6 +62,7 @@ namespace SoftwareManager.Tests
                     Assert.Equal(new byte[] { 8, 8, 8, 3, 0, 0, 0, 0 }, ReadExactly(client.Socket.LeSoc, 8));
 
                     MakeInstaller("Setup-2.9.5.exe", "2.9.5");
+                    MakeInstaller("Setup-2.9.15.exe", "2.9.15");
                     MakeInstaller("Setup-3.1.0.exe", "3.1.0");
                     byte[] newest = File.ReadAllBytes(ServerFixture.UpdateFolder + "\\Setup-3.1.0.exe");
 
@@ -108,6 +110,10 @@ namespace SoftwareManager.Tests
         [Fact]
         public void PeerServerIsGreetedAndExchangesLicenceOptionsAndReservations()
         {
+            // A link to the peer that cannot be made, on a thread of its own as the scan starts it.
+            var link = new Thread(ConnectionHandlerAPI.Instance.StartLinkToServer) { IsBackground = true };
+            link.Start(new ConnectionHandlerAPI.ServerConnectionParameters("127.0.0.1", ServerFixture.FreeTcpPort(), "127.0.0.1", "PEER-SHA"));
+            Assert.True(link.Join(10000), "the link attempt ended");
             using (var peer = new TestClient(Server))
             {
                 Assert.Equal(TestClient.Map(MessageType.ServerGreetingResponse) + ServerFixture.ComputerSha, peer.Request(MessageType.ServerGreeting, "PEER-SHA"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Principal;
 using AlviZo;
 using Newtonsoft.Json;
 using Xunit;
@@ -31,6 +32,7 @@ namespace ZendeNia.Tests
             Assert.True(bob != new ADObject("", "<GUID=9>", "S-1-5-21-9", "", "", ADObject.ObjectType.User));
             Assert.False(bob.Equals((object)null));
             Assert.True(new ADObject("", null, "S-1-5-21-7-2200", "", "", ADObject.ObjectType.User) != new ADObject("", null, "S-1-5-21-7-1105", "", "", ADObject.ObjectType.Group));
+            Assert.Single(new HashSet<ADObject> { bob, ADObject.CreateGroup(new SecurityIdentifier("S-1-5-21-1")) });
         }
 
         [Theory]
