@@ -585,7 +585,8 @@ namespace SoftwareManager
                 /// <param name="LocalToMaster"></param>
                 protected void PassOnTheResponsibility(string MasterIP, int MasterPort, string LocalToMaster)
                 {
-                    // The reverse of TakeCharge: every local client becomes a relay to the master.
+                    // The reverse of TakeCharge: every local client whose relay reaches the master
+                    // becomes a relay to it.
                     // The parameters are not used; ConnectToMaster reads the master from the
                     // stored server mode.
                     LogDebug("Scanning for servers has revealed that we are not the master.  As such, we are passing on all clients to the master and switching to relay.");
