@@ -35,7 +35,7 @@ namespace CDllExports
         /// <summary>
         /// Every call requests these same scopes, whether it reads users, groups or memberships.
         /// </summary>
-        private static readonly string[] CDirectoryScopes = new[]
+        private static readonly string[] DirectoryScopes = new[]
         {
             "User.ReadBasic.All",
             "GroupMember.Read.All"
@@ -75,7 +75,7 @@ namespace CDllExports
 
         public async Task<string> SearchAsync(string searchText, bool includeUsers, bool includeGroups, int top, CancellationToken cancellationToken)
         {
-            string accessToken = await _tokenSource.GetAccessTokenAsync(CDirectoryScopes, cancellationToken).ConfigureAwait(false);
+            string accessToken = await _tokenSource.GetAccessTokenAsync(DirectoryScopes, cancellationToken).ConfigureAwait(false);
 
             using (var client = CreateHttpClient(accessToken))
             {
@@ -115,7 +115,7 @@ namespace CDllExports
         {
             // Blank ids return empty without acquiring a token or calling Graph.
             if (string.IsNullOrWhiteSpace(objectId)) return string.Empty;
-            string accessToken = await _tokenSource.GetAccessTokenAsync(CDirectoryScopes, cancellationToken).ConfigureAwait(false);
+            string accessToken = await _tokenSource.GetAccessTokenAsync(DirectoryScopes, cancellationToken).ConfigureAwait(false);
 
             using (var client = CreateHttpClient(accessToken))
             {
@@ -252,7 +252,7 @@ namespace CDllExports
         {
             // Blank ids return empty without acquiring a token or calling Graph.
             if (string.IsNullOrWhiteSpace(userObjectId)) return string.Empty;
-            string accessToken = await _tokenSource.GetAccessTokenAsync(CDirectoryScopes, cancellationToken).ConfigureAwait(false);
+            string accessToken = await _tokenSource.GetAccessTokenAsync(DirectoryScopes, cancellationToken).ConfigureAwait(false);
 
             using (var client = CreateHttpClient(accessToken))
             {

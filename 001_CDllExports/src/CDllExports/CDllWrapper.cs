@@ -91,8 +91,6 @@ namespace CDllExports
 
             System.Reflection.Assembly myAssembly;
             string assemblyFile = "";
-            System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
-            System.Reflection.AssemblyName[] references = executingAssembly.GetReferencedAssemblies();
 
             if (assemblyFile.Equals(""))
             {
