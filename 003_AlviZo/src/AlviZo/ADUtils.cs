@@ -71,10 +71,10 @@ namespace AlviZo
 							// Binding by SID needs no knowledge of where the user sits in the
 							// tree. A user whose domain controller is empty gives a path with no
 							// server.
-							string CurUserCN = "LDAP://" + DC + "/<SID=" + identity.User.ToString() + ">";
+							string CurUserPath = "LDAP://" + DC + "/<SID=" + identity.User.ToString() + ">";
 							try
 							{
-								using (DirectoryEntry search = new DirectoryEntry(CurUserCN))
+								using (DirectoryEntry search = new DirectoryEntry(CurUserPath))
 								{
 									if (!ADObject.TryCreate(search, out s_currentUser))
 										s_currentUser = ADObject.Create(identity);
@@ -357,12 +357,12 @@ namespace AlviZo
 			{
 				Debug.WriteLine("Getting username " + username);
 				// Translate the account name to its SID
-				NTAccount f = new NTAccount(username);
+				NTAccount account = new NTAccount(username);
 
-				SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
+				SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
 
 				// True only when the object behind the SID was found.
-				return GetObject(ref outObject, WrapSid(s.ToString()), DCOverride);
+				return GetObject(ref outObject, WrapSid(sid.ToString()), DCOverride);
 			}
 			catch
 			{
@@ -416,8 +416,8 @@ namespace AlviZo
 				return new List<SecurityIdentifier>();
 
 			var result = new List<SecurityIdentifier>();
-			var username = "LDAP://" + DCOverride + "/" + WrapSid(userSid);
-			using (var entry = new DirectoryEntry(username))
+			var path = "LDAP://" + DCOverride + "/" + WrapSid(userSid);
+			using (var entry = new DirectoryEntry(path))
 			{
 				// tokenGroups is a constructed attribute, so it only appears when it is explicitly
 				// requested through RefreshCache. It holds transitive group SIDs as byte arrays.
@@ -483,17 +483,17 @@ namespace AlviZo
 			}
 
 			// Now we munge that list
-			foreach (ADObject aD in allGroupsSids)
+			foreach (ADObject group in allGroupsSids)
 			{
 				try
 				{
 					// Each group is looked up by SID one at a time. Groups that fail to resolve
 					// are silently dropped.
-					string username = "LDAP://" + DCOverride + "/" + "<SID=" + aD.SID + ">";
+					string groupPath = "LDAP://" + DCOverride + "/" + "<SID=" + group.SID + ">";
 
 					// Now check sAMAccountName, This should finally verify it
 					// Yes I know it's stupid that we go back to AD to get it, but whatever
-					using (DirectoryEntry search = new DirectoryEntry(username))
+					using (DirectoryEntry search = new DirectoryEntry(groupPath))
 					{
 						string groupname = search.Name;
 
@@ -619,8 +619,8 @@ namespace AlviZo
 							{
 								using (DirectoryEntry directoryEntry = srCollection[i].GetDirectoryEntry())
 								{
-									if (ADObject.TryCreate(directoryEntry, out ADObject groups))
-										Results.Add(groups);
+									if (ADObject.TryCreate(directoryEntry, out ADObject found))
+										Results.Add(found);
 								}
 							}
 						}
@@ -652,18 +652,18 @@ namespace AlviZo
 		}
 
 		/// <summary>
-		/// True when any entry in userStuff is in ADList. This uses the equality of ADObject.
+		/// True when any entry in userObjects is in ADList. This uses the equality of ADObject.
 		/// </summary>
-		public static bool UserFitsADList(List<ADObject> userStuff, List<ADObject> ADList)
+		public static bool UserFitsADList(List<ADObject> userObjects, List<ADObject> ADList)
 		{
-			bool ShouldBlock = false;
-			foreach (ADObject Group in userStuff)
+			bool fits = false;
+			foreach (ADObject userObject in userObjects)
 			{
-				if (ADList.Contains(Group))
-					ShouldBlock = true;
+				if (ADList.Contains(userObject))
+					fits = true;
 			}
 
-			return ShouldBlock;
+			return fits;
 		}
 
 		public static bool VerifyPasswordAndGetInfo(out LogonResult result,
@@ -755,11 +755,11 @@ namespace AlviZo
 				return false;
 
 			// Translate the account name to its SID
-			NTAccount f = new NTAccount(username);
+			NTAccount account = new NTAccount(username);
 
-			SecurityIdentifier s = (SecurityIdentifier)f.Translate(typeof(SecurityIdentifier));
+			SecurityIdentifier sid = (SecurityIdentifier)account.Translate(typeof(SecurityIdentifier));
 
-			string sidString = "<SID=" + s.ToString() + ">";
+			string sidString = "<SID=" + sid.ToString() + ">";
 
 			string userstr = "LDAP://" + DCOverride + "/" + sidString;
 

@@ -79,10 +79,10 @@ namespace CDllExports
                 return 1;
             ADUtils.GetAllUserGroups(ref result, string.Empty);
             ADUtils.GetAllOUs(ref result, string.Empty);
-            string c_compatible = ADObject.ToJson(result);
+            string json = ADObject.ToJson(result);
             // The buffer comes from the HGLOBAL heap and the caller gets ownership; it must be
             // returned through ReleaseBuffer, which uses the matching FreeHGlobal.
-            var ptr = Marshal.StringToHGlobalAnsi(c_compatible); // char * ptr
+            var ptr = Marshal.StringToHGlobalAnsi(json); // char * ptr
             *OutputPointer = (byte*)ptr;
             return 0;
         }
@@ -106,16 +106,16 @@ namespace CDllExports
                                                  char* ADList_cstr)
         {
             *WasAFit = 0;
-            string userGUID = Marshal.PtrToStringAnsi(new IntPtr(UserGUID_cstr));
-            string ADList = Marshal.PtrToStringAnsi(new IntPtr(ADList_cstr));
+            string userJson = Marshal.PtrToStringAnsi(new IntPtr(UserGUID_cstr));
+            string adListJson = Marshal.PtrToStringAnsi(new IntPtr(ADList_cstr));
             try
             {
-                var AdList = JsonConvert.DeserializeObject<List<ADObject>>(ADList);
+                var adList = JsonConvert.DeserializeObject<List<ADObject>>(adListJson);
                 // The user argument is parsed as a JSON array of ADObjects, not as a bare GUID
                 // string, despite the parameter name.
-                var UserGUID = JsonConvert.DeserializeObject<List<ADObject>>(userGUID);
-                bool WasFit = ADUtils.UserFitsADList(UserGUID, AdList);
-                *WasAFit = WasFit ? 1 : 0;
+                var userObjects = JsonConvert.DeserializeObject<List<ADObject>>(userJson);
+                bool fits = ADUtils.UserFitsADList(userObjects, adList);
+                *WasAFit = fits ? 1 : 0;
                 return 0;
             }
             catch
@@ -219,8 +219,8 @@ namespace CDllExports
             string filter = Marshal.PtrToStringAnsi(new IntPtr(lpsFilter));
             if (!ADUtils.PerformSearch(ref result, filter, string.Empty))
                 return 1;
-            string c_compatible = ADObject.ToJson(result);
-            var ptr = Marshal.StringToHGlobalAnsi(c_compatible); // char * ptr
+            string json = ADObject.ToJson(result);
+            var ptr = Marshal.StringToHGlobalAnsi(json); // char * ptr
             *OutputPointer = (byte*)ptr;
             return 0;
         }

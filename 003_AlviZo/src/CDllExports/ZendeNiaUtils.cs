@@ -80,8 +80,6 @@ namespace CDllExports
                                         return assm;
 
                         string dataFile = "";
-                        System.Reflection.Assembly program = System.Reflection.Assembly.GetExecutingAssembly();
-                        System.Reflection.AssemblyName[] list = program.GetReferencedAssemblies();
 
                         // dataFile is always empty here, so the path is always built from the
                         // requested name.
@@ -264,8 +262,8 @@ namespace CDllExports
                         };
                         // The order of these two Add calls fixes the indexes read below:
                         // FetchedAttributes[0] is objectSid and [1] is distinguishedName.
-                        picker.AttributesToFetch.Add("objectSid");
-                        picker.AttributesToFetch.Add("distinguishedName");
+                        picker.AttributesToFetch.Add(WellKnownProperties.Sid);
+                        picker.AttributesToFetch.Add(WellKnownProperties.DistinguishedName);
                         // Wraps the native window handle so the picker is modal to the caller's
                         // window.
                         HWndWrapper window = new HWndWrapper(hParent);
@@ -289,11 +287,11 @@ namespace CDllExports
                                         if (sid == null)
                                                 continue;
                                         // The SID bytes start at offset 0 of the fetched array.
-                                        SecurityIdentifier ouPid = new SecurityIdentifier(sid, 0);
+                                        SecurityIdentifier identifier = new SecurityIdentifier(sid, 0);
                                         // dn is null when the attribute is not a string; it is
                                         // passed on as is to ExternalSource.FromDistinguishedName.
                                         var dn = entries[i].FetchedAttributes[1] as string;
-                                        results.Add(new ExternalEntityId(new ExtEntityId(ouPid.Value), ExternalSource.FromDistinguishedName(dn)));
+                                        results.Add(new ExternalEntityId(new ExtEntityId(identifier.Value), ExternalSource.FromDistinguishedName(dn)));
                                 }
                         }
                         return results;
