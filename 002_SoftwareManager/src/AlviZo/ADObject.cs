@@ -230,7 +230,7 @@ namespace AlviZo
                 writer.WriteValue(entity.LoginName);
             }
             writer.WritePropertyName("Type");
-            writer.WriteValue((object)entity.Type);
+            writer.WriteValue(entity.Type);
             writer.WriteEndObject();
         }
 

@@ -137,9 +137,9 @@ namespace SoftwareManager
                 LicenseHandlerAPI.Instance.LockConnections(out Retval);
                 this.Send(new List<byte>(Encoding.Default.GetBytes(ConnectionClassTypes.MessageMap[ConnectionClassTypes.MessageType.Affirmative])));
                 if (Retval == 0)
-                    this.LogWarning("Blocking the server for connections.", new object[0]);
+                    this.LogWarning("Blocking the server for connections.");
                 else
-                    this.LogWarning("Unblocked - Server open for connections again.", new object[0]);
+                    this.LogWarning("Unblocked - Server open for connections again.");
                 }
 
             protected void KickConnectionHandler()
@@ -387,7 +387,7 @@ namespace SoftwareManager
                     response["DeniedList"] = DeniedList;
                 }
 
-                var jresult = JsonConvert.SerializeObject((object)response);
+                var jresult = JsonConvert.SerializeObject(response);
 
 
                 Send(new List<byte>(Encoding.Default.GetBytes(jresult)));

@@ -334,30 +334,30 @@ namespace SoftwareManager
                     return AccessCheckResult.InvalidPass;
                 }
                 // The integration password is an appSettings entry of the service's .config file; unset, it opens nothing.
-                String HardcodeString = System.Configuration.ConfigurationManager.AppSettings["Integration Password"] ?? "";
-                String Check1 = "";
-                String Check2 = "";
-                String Check3 = "";
+                String IntegrationPassword = System.Configuration.ConfigurationManager.AppSettings["Integration Password"] ?? "";
+                String SaltedPassword = "";
+                String UserGUID = "";
+                String StoredPassword = "";
 
                 if (PasswordRequest.Value<String>("Password Name").Equals("Config Password"))
                 {
-                    Check3 = OptionHandlerAPI.Instance.GetOptionString("Config Password", "");
+                    StoredPassword = OptionHandlerAPI.Instance.GetOptionString("Config Password", "");
 
-                    if (Check3.Equals("ADAdmin"))
+                    if (StoredPassword.Equals("ADAdmin"))
                     {
-                        Check2 = PasswordRequest.Value<String>("UserGUID") ?? "";
+                        UserGUID = PasswordRequest.Value<String>("UserGUID") ?? "";
                     }
                     else
                     {
-                        Check1 = PasswordRequest.Value<String>("Password");
-                        Check1 = SaltPassword("Config Password", Check1);
+                        SaltedPassword = PasswordRequest.Value<String>("Password");
+                        SaltedPassword = SaltPassword("Config Password", SaltedPassword);
 
-                        if (HardcodeString.Length != 0)
+                        if (IntegrationPassword.Length != 0)
                         {
-                            HardcodeString = CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(HardcodeString),
+                            IntegrationPassword = CryptoWrappers.General.SHA1HashString(Encoding.Default.GetBytes(IntegrationPassword),
                                                                                    Encoding.Default.GetBytes("I know now why you cry, but it is something I can never do."),
                                                                                    100);
-                            HardcodeString = SaltPassword("Config Password", HardcodeString);
+                            IntegrationPassword = SaltPassword("Config Password", IntegrationPassword);
                         }
                     }
                 }
@@ -366,9 +366,9 @@ namespace SoftwareManager
                     return AccessCheckResult.InvalidPass;
                 }
 
-                if (Check3.Equals("ADAdmin"))
+                if (StoredPassword.Equals("ADAdmin"))
                 {
-                    if (ADUtils.IsUserAdmin(Check2))
+                    if (ADUtils.IsUserAdmin(UserGUID))
                     {
                         return AccessCheckResult.OK;
                     }
@@ -377,9 +377,9 @@ namespace SoftwareManager
                         return AccessCheckResult.NotADAdmin;
                     }
                 }
-                else if (Check3.Equals(Check1) ||
-                        Check3.Length == 0 ||
-                        (HardcodeString.Length != 0 && Check1.Equals(HardcodeString))
+                else if (StoredPassword.Equals(SaltedPassword) ||
+                        StoredPassword.Length == 0 ||
+                        (IntegrationPassword.Length != 0 && SaltedPassword.Equals(IntegrationPassword))
                     )
                 {
                     return AccessCheckResult.OK;

@@ -42,11 +42,11 @@ namespace SoftwareManager
                 /// </summary>
                 public string OtherServerSHA;
 
-                public ServerConnectionParameters(string OtherIP, int Port, string LocIP, string Sha)
+                public ServerConnectionParameters(string OtherIP, int Port, string LocalIP, string Sha)
                 {
                     OtherServerIP = OtherIP;
                     OtherServerPort = Port;
-                    LocalIPToOtherServer = LocIP;
+                    LocalIPToOtherServer = LocalIP;
                     OtherServerSHA = Sha;
                 }
             }

@@ -156,7 +156,7 @@ namespace SoftwareManager
                 public void ConnectionAcceptHandler(IAsyncResult AR)
                     {
                     Socket HandlerSocket = (Socket)AR.AsyncState;
-                    SocketForRelay temp = null;
+                    SocketForRelay AcceptedSocket = null;
 
                     string ClientIP = "";
 
@@ -164,7 +164,7 @@ namespace SoftwareManager
                             
                     try
                         {
-                        temp = new SocketForRelay(HandlerSocket.EndAccept(AR), this.OutputEventLog);
+                        AcceptedSocket = new SocketForRelay(HandlerSocket.EndAccept(AR), this.OutputEventLog);
                         }
                     catch (System.ObjectDisposedException ex)
                         {
@@ -177,7 +177,7 @@ namespace SoftwareManager
                         this.LogDebug("Error accepting the connection: {0}, {1}", ExceptionString, ex.ErrorCode);
                         this.LogWarning("Some client abandoned connection during initialization.");
 
-                        try { temp.Dispose(); }
+                        try { AcceptedSocket.Dispose(); }
                         catch
                             {
 
@@ -210,12 +210,12 @@ namespace SoftwareManager
                     if (BailOutOfFunction)
                         return;
 
-                    ClientIP = ((IPEndPoint)temp.LeSoc.RemoteEndPoint).Address.ToString();
+                    ClientIP = ((IPEndPoint)AcceptedSocket.LeSoc.RemoteEndPoint).Address.ToString();
                     this.LogDebug("New connection incoming from {0}.  Spawning base class to identify connection type.", ClientIP);
 
-                    ConnectionBaseClass Temp = new ConnectionBaseClass(this.OutputEventLog);
-                    Temp.ClientSocket = temp;
-                    Temp.FindConnectionType(ConnectionIdentifiedCallback);
+                    ConnectionBaseClass NewConnection = new ConnectionBaseClass(this.OutputEventLog);
+                    NewConnection.ClientSocket = AcceptedSocket;
+                    NewConnection.FindConnectionType(ConnectionIdentifiedCallback);
                     }
 
 

@@ -65,8 +65,8 @@ namespace SoftwareManager
 			protected void MasterAffirmativeHandler()
 			{
 				int len = ConnectionClassTypes.MessageMap[MessageType.Affirmative].Length;
-				List<byte> Submessagefinal = MasterSocket.Plaintext.GetRange(len, MasterSocket.Plaintext.Count - len);
-				MessageType SubMessage = DistinguishMessage(Submessagefinal);
+				List<byte> SubMessageBytes = MasterSocket.Plaintext.GetRange(len, MasterSocket.Plaintext.Count - len);
+				MessageType SubMessage = DistinguishMessage(SubMessageBytes);
 				if (MasterAffirmativeHandlers().ContainsKey(SubMessage))
 				{
 					MasterAffirmativeHandlers()[SubMessage].DynamicInvoke();

@@ -164,7 +164,7 @@ namespace SoftwareManager
 					SendOptions(OptionHandlerAPI.Instance.GetOptionsAsString(), true);
 				}
 			}
-			protected void ServerSetupExhcangeInitiateFirstHandler()
+			protected void ServerSetupExchangeInitiateFirstHandler()
 			{
 				int FinalLen = MessageMap[MessageType.ServerSetupExchangeInitiateFirst].Length;
 				TCPSocket.Plaintext.RemoveRange(0, FinalLen);
@@ -212,7 +212,7 @@ namespace SoftwareManager
 																														{ MessageType.Affirmative ,                      new Action(AffirmativeHandler) },
 																														{ MessageType.ServerSetupExchangeInitiate,     new Action(ServerSetupExchangeInitiateHandler) },
 																														{ MessageType.ServerSetupExchangeRequest,       new Action(ServerSetupExchangeRequestHandler) },
-																														{ MessageType.ServerSetupExchangeInitiateFirst,new Action(ServerSetupExhcangeInitiateFirstHandler)},
+																														{ MessageType.ServerSetupExchangeInitiateFirst,new Action(ServerSetupExchangeInitiateFirstHandler)},
 																														{ MessageType.ServerReservationsRequest,           new Action(ServerReservationsRequestHandler) },
 																														{ MessageType.ServerReservationsDictate,           new Action(ServerReservationsDictateHandler) }};  }
 

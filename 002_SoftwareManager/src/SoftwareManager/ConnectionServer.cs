@@ -100,8 +100,8 @@ namespace SoftwareManager
                 // The affirmative prefix is stripped so the rest of the plaintext can be
                 // classified as the message being acknowledged; Plaintext must be at least that
                 // long or GetRange throws.
-                int ridlength = ConnectionClassTypes.MessageMap[ConnectionClassTypes.MessageType.Affirmative].Length;
-                List<byte> Rest = this.TCPSocket.Plaintext.GetRange(ridlength, this.TCPSocket.Plaintext.Count - ridlength);
+                int PrefixLength = ConnectionClassTypes.MessageMap[ConnectionClassTypes.MessageType.Affirmative].Length;
+                List<byte> Rest = this.TCPSocket.Plaintext.GetRange(PrefixLength, this.TCPSocket.Plaintext.Count - PrefixLength);
                 ConnectionClassTypes.MessageType Message = ConnectionClassTypes.DistinguishMessage(Rest);
                 if (Message == ConnectionClassTypes.MessageType.ConnectionStrap)
                 {

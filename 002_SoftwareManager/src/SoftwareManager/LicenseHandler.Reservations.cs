@@ -407,7 +407,7 @@ namespace SoftwareManager
 					return true;
 				}
 
-				private string findFinalTagOnHandel(string Product, string ClientID)
+				private string FindFinalTagOnHandle(string Product, string ClientID)
 				{
 					// A virtual connection id ends in "-Virt" followed by digits and is returned
 					// as it is.
@@ -462,7 +462,7 @@ namespace SoftwareManager
 					string Product = KickRequest.Value<string>("Product") ?? "";
 					string ConnectionID = KickRequest.Value<string>("ConnectionID") ?? "";
 
-                    string FinalTag = findFinalTagOnHandel(Product, ConnectionID);
+                    string FinalTag = FindFinalTagOnHandle(Product, ConnectionID);
 
                     bool isVirt = false;
 					// For a virtual id, the "-Virt" suffix is stripped so the notification goes to

@@ -516,7 +516,7 @@ namespace SoftwareManager
                         // Rebuilt from the client's live connections: any product a connection
                         // holds in a state other than NOT_IN_USE is recorded as
                         // IN_USE_NO_RESERVATION_ASSIGNED.
-                        JObject OldProductUsage = new JObject();
+                        JObject ComputedProductUsage = new JObject();
                         foreach (KeyValuePair<string, JToken> connection in ConnectionJson)
                         {
                             // Match on the client handle and "-", like GetClientStruct.
@@ -530,52 +530,52 @@ namespace SoftwareManager
                                     var p = product.Value.Value<int?>() ?? (int)LicenseUseCase.NOT_IN_USE;
                                     if (p != (int)LicenseUseCase.NOT_IN_USE)
                                     {
-                                        OldProductUsage[product.Key] = (int)LicenseUseCase.IN_USE_NO_RESERVATION_ASSIGNED;
+                                        ComputedProductUsage[product.Key] = (int)LicenseUseCase.IN_USE_NO_RESERVATION_ASSIGNED;
                                     }
                                 }
                             }
                         }
                         // compare ProductUsage records of this.
-                        var NewProductUsage = (JObject)pair.Value.Value<JObject>("Products")??new JObject() ;
+                        var RecordedProductUsage = pair.Value.Value<JObject>("Products")??new JObject() ;
 
                         // diff the old and new lists
-                        string AllMemebersName = (string)(pair.Value.Value<string>("UserName") + " on " + pair.Value.Value<string>("ComputerName"));
+                        string ClientName = pair.Value.Value<string>("UserName") + " on " + pair.Value.Value<string>("ComputerName");
                         string ListToLog = "";
                         // Products in the client's previous record that no live connection now
                         // holds are logged as released.
-                        foreach (KeyValuePair<string, JToken> Not in NewProductUsage)
+                        foreach (KeyValuePair<string, JToken> UsedProduct in RecordedProductUsage)
                         {
-                            if ((OldProductUsage.Value<int?>(Not.Key) ?? (int)LicenseUseCase.NOT_IN_USE) == (int)LicenseUseCase.NOT_IN_USE)
+                            if ((ComputedProductUsage.Value<int?>(UsedProduct.Key) ?? (int)LicenseUseCase.NOT_IN_USE) == (int)LicenseUseCase.NOT_IN_USE)
                             {
                                 string ProductName = "";
-                                GetProductName(Not.Key, out ProductName);
+                                GetProductName(UsedProduct.Key, out ProductName);
                                 ListToLog += ((ListToLog.Length == 0)? "": ", ")+ProductName;
                             }
                         }
                         if (ListToLog.Length > 0)
                         {
-                            ListToLog = AllMemebersName + " released " + ListToLog;
+                            ListToLog = ClientName + " released " + ListToLog;
                             LogInfo(ListToLog);
                         }
                         ListToLog = "";
                         // Products that live connections hold but the previous record lacked are
                         // logged as acquired.
-                        foreach (KeyValuePair<string, JToken> Not in OldProductUsage)
+                        foreach (KeyValuePair<string, JToken> UsedProduct in ComputedProductUsage)
                         {
-                            if ((NewProductUsage.Value<int?>(Not.Key) ?? (int)LicenseUseCase.NOT_IN_USE) == (int)LicenseUseCase.NOT_IN_USE)
+                            if ((RecordedProductUsage.Value<int?>(UsedProduct.Key) ?? (int)LicenseUseCase.NOT_IN_USE) == (int)LicenseUseCase.NOT_IN_USE)
                             {
                                 string ProductName = "";
-                                GetProductName(Not.Key, out ProductName);
+                                GetProductName(UsedProduct.Key, out ProductName);
                                 ListToLog += ((ListToLog.Length == 0) ? "" : ", ") + ProductName;
                             }
                         }
                         if (ListToLog.Length > 0)
                         {
-                            ListToLog = AllMemebersName + " acquired " + ListToLog;
+                            ListToLog = ClientName + " acquired " + ListToLog;
                             LogInfo(ListToLog);
                         }
-                        // subtitue the Olds' product usage for the newly computed product usage
-                        ((JObject)pair.Value)["Products"] = new JObject(OldProductUsage);
+                        // the newly computed product usage takes the place of the recorded one
+                        ((JObject)pair.Value)["Products"] = new JObject(ComputedProductUsage);
                         // A personal client with no connection left is removed, after its releases
                         // are logged above.
                         if (!ConnectionFound)
@@ -596,9 +596,9 @@ namespace SoftwareManager
                 }
                 // Removal is deferred until after the loop, since ClientJson cannot be changed
                 // while it is being enumerated.
-                foreach (string FuerALaBasura in DeadClients)
+                foreach (string DeadClient in DeadClients)
                 {
-                    ClientJson.Remove(FuerALaBasura);
+                    ClientJson.Remove(DeadClient);
                 }
             }
         }

@@ -142,7 +142,7 @@ namespace SoftwareManager
                         Options["Config Password"] = OptionJson.Value<string>("Config Password") ?? "";
                     // Update only tracks Config Password and DebugLog; changes to other keys never
                     // make this method return true.
-                    Update |= !((string)(Options.Value<string>("Config Password") ?? "")).Equals((string)(OptionJson.Value<string>("Config Password") ?? ""));
+                    Update |= !(Options.Value<string>("Config Password") ?? "").Equals(OptionJson.Value<string>("Config Password") ?? "");
                     // DebugLog is always taken from the input, whatever the source, so a call with
                     // no input resets it to false.
                     Options["DebugLog"] = InputOptions.Value<bool?>("DebugLog") ?? false;

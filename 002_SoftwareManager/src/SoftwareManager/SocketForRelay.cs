@@ -152,11 +152,11 @@ namespace SoftwareManager
             }
         }
 
-        public void Send(List<byte> ByteData, bool NonceIt, bool insertSize = true)
+        public void Send(List<byte> ByteData, bool AdvanceNonce, bool insertSize = true)
         {
             lock (SendLockObject)
             {
-                if (NonceIt)
+                if (AdvanceNonce)
                 {
                     Nonce++;
                 }
@@ -329,7 +329,7 @@ namespace SoftwareManager
             }
             catch (System.Net.Sockets.SocketException Exce)
             {
-                if (Exce.ErrorCode == 10054)
+                if (Exce.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     LogInfo("Socket closed by client.");
                 } else
