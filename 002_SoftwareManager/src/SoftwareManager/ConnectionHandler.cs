@@ -288,9 +288,9 @@ namespace SoftwareManager
                                 // A link is started to every peer with the same License ID, not
                                 // only the master. Each link runs on its own thread because
                                 // ConnectToServer blocks.
-                                Thread SH = new Thread(ConnectionHandlerAPI.Instance.StartLinkToServer);
+                                Thread LinkThread = new Thread(ConnectionHandlerAPI.Instance.StartLinkToServer);
                                 ServerConnectionParameters Params = new ServerConnectionParameters(OtherIP, OtherPort, LocalIP, OtherComputerSHA);
-                                SH.Start(Params);
+                                LinkThread.Start(Params);
 
                                 // The earliest launch time wins. For example, with our time at 500
                                 // and peers at 300 and 200, the peer at 200 becomes master. A tie

@@ -148,8 +148,8 @@ namespace SoftwareManager
 				{
 					try
 					{
-						var params_obj = JsonConvert.DeserializeObject<ConnectionClassTypes.AddRemoveVirtualClientProductStruct>(virtualClientNameText);
-						virtualClientNameText = params_obj.VirtualClientName;
+						var VirtualClientStruct = JsonConvert.DeserializeObject<ConnectionClassTypes.AddRemoveVirtualClientProductStruct>(virtualClientNameText);
+						virtualClientNameText = VirtualClientStruct.VirtualClientName;
 					}
 					catch (Exception e)
 					{
@@ -299,8 +299,8 @@ namespace SoftwareManager
 				{
 					try
 					{
-						var params_obj = JsonConvert.DeserializeObject<ConnectionClassTypes.AddRemoveVirtualClientProductStruct>(Remainder);
-						virtualClientNameValue = params_obj.VirtualClientName;
+						var VirtualClientStruct = JsonConvert.DeserializeObject<ConnectionClassTypes.AddRemoveVirtualClientProductStruct>(Remainder);
+						virtualClientNameValue = VirtualClientStruct.VirtualClientName;
 					}
 					catch (Exception e)
 					{

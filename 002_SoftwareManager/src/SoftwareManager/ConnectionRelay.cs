@@ -137,11 +137,11 @@ namespace SoftwareManager
             /// </summary>
             public void HandleTillTheEnd()
             {
-                List<byte> Mbytes = new List<byte>(Encoding.Default.GetBytes(MessageMap[MessageType.ConnectionStrap]));
-                Mbytes = Mbytes.Concat(ClientSocket.AESParam.AESKey).ToList();
-                Mbytes = Mbytes.Concat(ClientSocket.AESParam.AESIv).ToList();
+                List<byte> StrapMessage = new List<byte>(Encoding.Default.GetBytes(MessageMap[MessageType.ConnectionStrap]));
+                StrapMessage = StrapMessage.Concat(ClientSocket.AESParam.AESKey).ToList();
+                StrapMessage = StrapMessage.Concat(ClientSocket.AESParam.AESIv).ToList();
 
-                MasterSocket.SendEncrypted(Mbytes);
+                MasterSocket.SendEncrypted(StrapMessage);
                 MasterSocket.SetAESParams(ClientSocket.AESParam);
 
                 MasterSocket.BeginReceive();
@@ -233,10 +233,10 @@ namespace SoftwareManager
             protected void MasterMessageHandler()
             {
 
-                MessageType M = ConnectionClassTypes.DistinguishMessage(MasterSocket.Plaintext);
-                if (MasterMessageHandlers().ContainsKey(M))
+                MessageType MasterMessage = ConnectionClassTypes.DistinguishMessage(MasterSocket.Plaintext);
+                if (MasterMessageHandlers().ContainsKey(MasterMessage))
                 {
-                    MasterMessageHandlers()[M].DynamicInvoke();
+                    MasterMessageHandlers()[MasterMessage].DynamicInvoke();
                 }
 
                 // Once relaying is switched on, every later master message is forwarded raw to the
@@ -244,7 +244,7 @@ namespace SoftwareManager
                 if (RelayingFromMaster)
                 {
                     ClientSocket.Send(MasterSocket.FinalBuffer, true, true);
-                    FinishBusiness(M);
+                    FinishBusiness(MasterMessage);
                 }
                 // RelayFromMasterNextTime takes effect only from the next message, so the reply
                 // that armed it is not forwarded.

@@ -104,7 +104,7 @@ namespace SoftwareManager
 					//Check against Mac if it exists.
 					string MacString = Reservation.Value<string>("MacString");
 					string[] MacArray = MacString.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
-					bool MacInLIst = false;
+					bool MacInList = false;
 					bool MacEntireListIsEmpty = (MacArray.Length == 0);
 					if (MacArray.Length > 0)
 					{
@@ -116,7 +116,7 @@ namespace SoftwareManager
 						{
 							if (MacArray.Contains(Mac))
 							{
-								MacInLIst = true;
+								MacInList = true;
 								break;
 							}
 						}
@@ -152,7 +152,7 @@ namespace SoftwareManager
 					//Only test the things that exist in the reservation.
 					//IF it matches, we can return true.
 					//IF it doesn't match we have to continue to the next item.
-					if (!(IPInList || MacInLIst || ComputerNameInList || ADInfoMatched))
+					if (!(IPInList || MacInList || ComputerNameInList || ADInfoMatched))
 					{
 						return false;
 					}
@@ -162,7 +162,7 @@ namespace SoftwareManager
 						// Strict matching: every criterion the reservation fills must match, while
 						// an empty list counts as passed. With IP and MAC filled and only the IP
 						// matching, the client is rejected.
-						if (!((MacInLIst || MacEntireListIsEmpty) &&
+						if (!((MacInList || MacEntireListIsEmpty) &&
 							  (IPInList || IPEntireListIsEmpty) &&
 							  (ComputerNameInList || ComputerNameEntireListIsEmpty) &&
 							  (ADInfoMatched || !ADInfoValid)))
